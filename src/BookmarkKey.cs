@@ -40,7 +40,7 @@ internal class BookmarkKey{
   public void Key(ushort key,ushort flags,string source){if(key!=0x77)return;bool down=(flags&1)==0;output.Enqueue("INPUT F8 "+source+" "+(down?"DOWN":"UP"));if(down&&!held)output.Enqueue("BOOKMARK");held=down;}
   IntPtr Hook(int code,IntPtr message,IntPtr data){if(code>=0&&Marshal.ReadInt32(data)==0x77){long value=message.ToInt64();if(value==WRInput||value==WRSysInput)Key(0x77,0,"HOOK");else if(value==WNInput||value==WNSysInput)Key(0x77,1,"HOOK");}return CallNextHookEx(hook,code,message,data);}
   protected override void WndProc(ref Message message){if(message.Msg==0xFF){uint needed=0,header=(uint)Marshal.SizeOf(typeof(Header));if(GetRawInputData(message.LParam,RawCommand,IntPtr.Zero,ref needed,header)!=uint.MaxValue&&needed>=header+Size&&needed<=4096){IntPtr buffer=Marshal.AllocHGlobal((int)needed);try{if(GetRawInputData(message.LParam,RawCommand,buffer,ref needed,header)==needed&&Marshal.ReadInt32(buffer)==KeyboardKind)Key((ushort)Marshal.ReadInt16(buffer,(int)header+6),(ushort)Marshal.ReadInt16(buffer,(int)header+2),"RAW");}finally{Marshal.FreeHGlobal(buffer);}}}base.WndProc(ref message);}
-  public void Dispose(){if(hook!=IntPtr.Zero)UnhookWindowsHookEx(hook);if(rawRegistered){Device[] devices={new Device{page=1,usage=6,flags=1,target=IntPtr.Zero}};RegisterRawInputDevices(devices,1,(uint)Marshal.SizeOf(typeof(Device)));}Flush();DestroyHandle();}
+  public void Dispose(){if(hook!=IntPtr.Zero)UnhookWindowsHookEx(hook);if(rawRegistered){Device[] devices={new Device{page=1,usage=6,flags=1,target=IntPtr.Zero}};RegisterRawInputDevices(devices,1,(uint)Marshal.SizeOf(typeof(Device)));}Flush();ReleaseHandle();}
  }
  [STAThread]static int Main(string[] args){
   try{
