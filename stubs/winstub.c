@@ -73,9 +73,9 @@ uint32_t GetRawInputData(intptr_t input, uint32_t command, unsigned char *data, 
 	if (!data) { *size = needed; return 0; }
 	if (*size < needed) { errno = 122; *size = needed; return -1; }
 	HookData key = { input & 0xFF, (input >> 8) & 0xFF, up ? 0x80 : 0, 0, 0 };
-	if (hook) hook(0, up ? 0x101 : 0x100, &key);
-	memset(data, 0, needed);
 	uint32_t header[2] = { 1, needed }, message = up ? 0x101 : 0x100;
+	if (hook) hook(0, message, &key);
+	memset(data, 0, needed);
 	uint16_t keyboard[4] = { key.scanCode, up, 0, key.vkCode };
 	memcpy(data, header, 8);
 	memcpy(data + headerSize, keyboard, 8);
